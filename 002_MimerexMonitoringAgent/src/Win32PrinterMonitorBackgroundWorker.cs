@@ -230,7 +230,7 @@ namespace Mimerex.Monitoring.Agent
                         spoolServiceController.Start();
                     spoolServiceController.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
                 }
-            } while (retries < 3 && spoolServiceController.Status != ServiceControllerStatus.Running);
+            } while (++retries < 3 && spoolServiceController.Status != ServiceControllerStatus.Running);
 
             if (spoolServiceController.Status != ServiceControllerStatus.Running)
             {
@@ -830,7 +830,7 @@ namespace Mimerex.Monitoring.Agent
                 if (WinSpool.EnumPrinters(Flags, null, 2, pAddr, cbNeeded, ref cbNeeded, ref cReturned))
                 {
                     WinSpool.PRINTER_INFO_2[] printerInfo2 = new WinSpool.PRINTER_INFO_2[cReturned];
-                    int offset = pAddr.ToInt32();
+                    long offset = pAddr.ToInt64();
                     Type type = typeof(WinSpool.PRINTER_INFO_2);
                     int increment = Marshal.SizeOf(type);
                     for (int i = 0; i < cReturned; i++)

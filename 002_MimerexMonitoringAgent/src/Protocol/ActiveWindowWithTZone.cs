@@ -1,0 +1,9 @@
+using System;
+
+namespace Mimerex.Monitoring.Protocol
+{
+    [Serializable]
+    public class ActiveWindowWithTZone
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Mimerex.Monitoring.Protocol
+{
+    public interface ISessionInterface
+    {
+    }
+}
