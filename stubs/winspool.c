@@ -24,6 +24,7 @@
 #include <time.h>
 #include <unistd.h>
 #include <mono/metadata/appdomain.h>
+#include <mono/metadata/debug-helpers.h>
 #include <mono/metadata/object.h>
 #include <mono/metadata/threads.h>
 
@@ -243,13 +244,39 @@ static void update(void)
     pthread_mutex_unlock(&lock);
 }
 
+static MonoMethod *method(MonoClass *klass, const char *name, int args)
+{
+    MonoMethod *m = NULL;
+    for (; klass && !(m = mono_class_get_method_from_name(klass, name, args)); klass = mono_class_get_parent(klass))
+        ;
+    return m;
+}
+
+/* Mono's own, not in its installed headers */
+void *mono_threads_enter_gc_safe_region(void **stackdata);
+void mono_threads_exit_gc_safe_region(void *cookie, void **stackdata);
+
+/* Polls in a background thread of Mono's, so that it may call into Mono; it sleeps through
+   Thread.Sleep, so that it ends when Mono aborts it at the end of the program, and stays in a
+   GC safe region, so that Mono need not wait for it to stop (the calls into Mono's API switch
+   to GC unsafe by themselves) */
 static void *poll_spool(void *arg)
 {
-    mono_thread_attach(mono_get_root_domain());
-    for (;;) {
-        usleep(250 * 1000);
+    void *stackdata;
+    MonoBoolean background = 1;
+    int32_t interval = 250;
+    void *backgroundArgs[] = { &background }, *sleepArgs[] = { &interval };
+    MonoObject *exc = NULL, *thread = (MonoObject *)mono_thread_attach(mono_get_root_domain());
+    MonoClass *threadClass = mono_object_get_class(thread);
+    mono_runtime_invoke(method(threadClass, "set_IsBackground", 1), thread, backgroundArgs, NULL);
+    MonoMethodDesc *sleepDesc = mono_method_desc_new(":Sleep(int)", 0);
+    MonoMethod *sleep = mono_method_desc_search_in_class(sleepDesc, threadClass);
+    mono_method_desc_free(sleepDesc);
+    void *cookie = mono_threads_enter_gc_safe_region(&stackdata);
+    while (mono_runtime_invoke(sleep, NULL, sleepArgs, &exc), !exc)
         update();
-    }
+    mono_threads_exit_gc_safe_region(cookie, &stackdata);
+    mono_thread_detach((MonoThread *)thread);
     return NULL;
 }
 
@@ -359,14 +386,6 @@ BOOL GetJobA(handle *printer, uint32_t id, uint32_t level, void *buf, uint32_t s
         return fail(ERROR_INVALID_PARAMETER);
     *needed = 64;
     return fail(ERROR_INSUFFICIENT_BUFFER);
-}
-
-static MonoMethod *method(MonoClass *klass, const char *name, int args)
-{
-    MonoMethod *m = NULL;
-    for (; klass && !(m = mono_class_get_method_from_name(klass, name, args)); klass = mono_class_get_parent(klass))
-        ;
-    return m;
 }
 
 void *FindFirstPrinterChangeNotification(handle *printer, uint32_t filter, uint32_t options, void *notifyOptions)
