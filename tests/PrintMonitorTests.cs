@@ -8,8 +8,7 @@ using Xunit;
 namespace Mimerex.Tests
 {
     /// <summary>
-    /// The agent as its start runs it, with the stand-in spooler and service manager of stubs/,
-    /// on a spooler folder that does not exist yet.
+    /// The agent as its start runs it, on a spooler folder that does not exist yet.
     /// </summary>
     public sealed class Agent : IDisposable
     {
@@ -18,7 +17,15 @@ namespace Mimerex.Tests
         readonly string _root = Path.Combine(Path.GetTempPath(), "mimerex-" + Guid.NewGuid().ToString("N"));
         public readonly string SpoolFolder;
 
-        public Agent()
+        /// <summary>
+        /// With the stand-in spooler and service manager of stubs/, once it watches the computer.
+        /// </summary>
+        public Agent() : this(true)
+        {
+            WaitFor(line => line == "Information: Monitoring computer for new printers");
+        }
+
+        internal Agent(bool standIns)
         {
             Directory.CreateDirectory(_root);
             SpoolFolder = Path.Combine(_root, "spool");
@@ -28,8 +35,11 @@ namespace Mimerex.Tests
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
-            info.EnvironmentVariables["MONO_PATH"] = stubs;
-            info.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
+            if (standIns)
+            {
+                info.EnvironmentVariables["MONO_PATH"] = stubs;
+                info.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
+            }
             info.EnvironmentVariables["SPOOLER_DIR"] = SpoolFolder;
             _process = Process.Start(info);
             _process.OutputDataReceived += (sender, e) =>
@@ -42,7 +52,6 @@ namespace Mimerex.Tests
                 }
             };
             _process.BeginOutputReadLine();
-            WaitFor(line => line == "Information: Monitoring computer for new printers");
         }
 
         /// <summary>
@@ -89,9 +98,31 @@ namespace Mimerex.Tests
         public void Dispose()
         {
             _process.StandardInput.Close();
-            if (!_process.WaitForExit(30000))
+            bool ended = _process.WaitForExit(30000);
+            if (!ended)
                 _process.Kill();
             Directory.Delete(_root, true);
+            Assert.True(ended, "the agent did not end with its standard input");
+        }
+    }
+
+    public class AgentStartTests
+    {
+        [Fact]
+        public void WithoutSpoolerLogsStartupErrorAndEndsWithInput()
+        {
+            using (Agent agent = new Agent(false))
+                agent.WaitFor(line => line.StartsWith("Error: Print monitor could not start: System.NotImplementedException"));
+        }
+
+        [Fact]
+        public void StartsSpoolerThatIsNotRunningAndEndsWithInput()
+        {
+            using (Agent agent = new Agent())
+            {
+                Assert.Contains("Warning: The print spooler service is not running, trying to start it.", agent.Lines);
+                Assert.True(Directory.Exists(agent.SpoolFolder));
+            }
         }
     }
 
@@ -111,7 +142,8 @@ namespace Mimerex.Tests
             _agent.AddJob("Office", 1, "document=report.pdf\ndriver=Laser 5\npages=3\ntotal=3\ncopies=2\ncolor=2\nduplex=2\npaper=9\nstatus=128\n");
 
             int report = _agent.WaitFor(line => line == "Print job: JobId: 1");
-            List<string> job = _agent.Lines.GetRange(report + 1, 12);
+            int end = _agent.WaitFor(line => line.StartsWith("MachineName: "), report);
+            List<string> job = _agent.Lines.GetRange(report + 1, end - report);
             Assert.Contains("Name: report.pdf", job);
             Assert.Contains("User: " + Environment.UserDomainName + "\\" + Environment.UserName, job);
             Assert.Contains("Printer: Office", job);
@@ -154,13 +186,6 @@ namespace Mimerex.Tests
             int renamed = _agent.WaitFor(line => line == "Information: printer rename from Lobby to Hall");
             Directory.Delete(Path.Combine(_agent.SpoolFolder, "Hall"));
             _agent.WaitFor(line => line == "Information: printer Hall removed", renamed);
-        }
-
-        [Fact]
-        public void StartsSpoolerThatIsNotRunning()
-        {
-            Assert.Contains("Warning: The print spooler service is not running, trying to start it.", _agent.Lines);
-            Assert.True(Directory.Exists(_agent.SpoolFolder));
         }
     }
 }
