@@ -124,7 +124,7 @@ static MonoMethod *event_ctor, *event_set, *event_get_handle;
 static const char *spool_dir(void)
 {
     const char *dir = getenv("SPOOLER_DIR");
-    return dir && *dir ? dir : "spool";
+    return dir ? dir : "spool";
 }
 
 /* "\\" and this host's name up to its first dot, as Mono's Environment.MachineName gives it */
