@@ -433,7 +433,8 @@ static void add_number(PRINTER_NOTIFY_INFO *info, uint16_t field, uint32_t id, u
     d->Data.cbBuf = value;
 }
 
-/* Adds the job fields of one job file; what the file leaves out is taken from the file itself */
+/* Adds the job fields of one job file; what it leaves out comes from the file's name, owner and
+   modification time, and from this host's name */
 static char *add_job(PRINTER_NOTIFY_INFO *info, char *data, const char *printer, const char *path, const char *file, uint32_t id)
 {
     char document[NAME_LEN], user[NAME_LEN], machine[NAME_LEN], driver[NAME_LEN] = "", line[NAME_LEN + 16];
