@@ -6,13 +6,15 @@
  * The printers are the subfolders of the folder that SPOOLER_DIR names (default "spool").
  * Each file in a printer's folder whose name is a number is a print job of that id, made of
  * key=value lines: document, user, machine, driver, status, pages (printed), total, copies,
- * color, duplex, paper. A thread polls the folders and raises the change flags of each open
+ * color, duplex, paper. Names are UTF-8 in the ANSI calls and, as Windows gives them, UTF-16 in
+ * the notification data. A thread polls the folders and raises the change flags of each open
  * change handle; a job whose status has the printed bit leaves the queue (its file is removed)
  * once a notification has carried it.
  */
 #include <ctype.h>
 #include <dirent.h>
 #include <errno.h>
+#include <iconv.h>
 #include <pthread.h>
 #include <pwd.h>
 #include <stdint.h>
@@ -87,13 +89,13 @@ typedef struct {
 } PRINTER_NOTIFY_INFO;
 
 typedef struct {
-    char dmDeviceName[32];
+    uint16_t dmDeviceName[32];
     uint16_t dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
     uint32_t dmFields;
     int16_t dmOrientation, dmPaperSize, dmPaperLength, dmPaperWidth, dmScale, dmCopies, dmDefaultSource, dmPrintQuality;
     int16_t dmColor, dmDuplex;
-    char rest[92]; /* the rest of DEVMODEA, 156 bytes in all */
-} DEVMODEA;
+    char rest[124]; /* the rest of DEVMODEW, 220 bytes in all */
+} DEVMODEW;
 
 typedef struct {
     uint16_t wYear, wMonth, wDayOfWeek, wDay, wHour, wMinute, wSecond, wMilliseconds;
@@ -424,6 +426,24 @@ static char *add_entry(PRINTER_NOTIFY_INFO *info, char *data, uint16_t type, uin
     return data + ((size + 7) & ~7);
 }
 
+/* UTF-8 to UTF-16 with its closing zero, in at most n units; gives its size in bytes */
+static size_t widen(const char *s, uint16_t *out, size_t n)
+{
+    char *in = (char *)s, *o = (char *)out;
+    size_t inLeft = strlen(s), outLeft = (n - 1) * sizeof *out;
+    iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
+    iconv(cd, &in, &inLeft, &o, &outLeft);
+    iconv_close(cd);
+    *(uint16_t *)o = 0;
+    return o + sizeof *out - (char *)out;
+}
+
+static char *add_string(PRINTER_NOTIFY_INFO *info, char *data, uint16_t type, uint16_t field, uint32_t id, const char *s)
+{
+    uint16_t wide[NAME_LEN];
+    return add_entry(info, data, type, field, id, wide, widen(s, wide, NAME_LEN));
+}
+
 static void add_number(PRINTER_NOTIFY_INFO *info, uint16_t field, uint32_t id, uint32_t value)
 {
     PRINTER_NOTIFY_INFO_DATA *d = &info->aData[info->Count++];
@@ -439,7 +459,7 @@ static char *add_job(PRINTER_NOTIFY_INFO *info, char *data, const char *printer,
 {
     char document[NAME_LEN], user[NAME_LEN], machine[NAME_LEN], driver[NAME_LEN] = "", line[NAME_LEN + 16];
     uint32_t status = 0, pages = 0, total = 0;
-    DEVMODEA devmode = { .dmSpecVersion = 0x401, .dmSize = sizeof(DEVMODEA) };
+    DEVMODEW devmode = { .dmSpecVersion = 0x401, .dmSize = sizeof(DEVMODEW) };
     SYSTEMTIME submitted;
     struct stat st;
     struct tm tm;
@@ -454,7 +474,7 @@ static char *add_job(PRINTER_NOTIFY_INFO *info, char *data, const char *printer,
     snprintf(document, NAME_LEN, "%s", file);
     snprintf(user, NAME_LEN, "%s", owner ? owner->pw_name : "");
     machine_name(machine);
-    snprintf(devmode.dmDeviceName, sizeof devmode.dmDeviceName, "%s", printer);
+    widen(printer, devmode.dmDeviceName, 32);
     gmtime_r(&st.st_mtime, &tm);
     submitted = (SYSTEMTIME){ tm.tm_year + 1900, tm.tm_mon + 1, tm.tm_wday, tm.tm_mday, tm.tm_hour, tm.tm_min, tm.tm_sec, st.st_mtim.tv_nsec / 1000000 };
     while (fgets(line, sizeof line, f)) {
@@ -487,10 +507,10 @@ static char *add_job(PRINTER_NOTIFY_INFO *info, char *data, const char *printer,
             devmode.dmFields |= DM_PAPERSIZE, devmode.dmPaperSize = atoi(value);
     }
     fclose(f);
-    data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_DOCUMENT, id, document, strlen(document) + 1);
-    data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_USER_NAME, id, user, strlen(user) + 1);
-    data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_MACHINE_NAME, id, machine, strlen(machine) + 1);
-    data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_DRIVER_NAME, id, driver, strlen(driver) + 1);
+    data = add_string(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_DOCUMENT, id, document);
+    data = add_string(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_USER_NAME, id, user);
+    data = add_string(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_MACHINE_NAME, id, machine);
+    data = add_string(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_DRIVER_NAME, id, driver);
     data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_DEVMODE, id, &devmode, sizeof devmode);
     data = add_entry(info, data, JOB_NOTIFY_TYPE, JOB_NOTIFY_FIELD_SUBMITTED, id, &submitted, sizeof submitted);
     add_number(info, JOB_NOTIFY_FIELD_STATUS, id, status);
@@ -516,15 +536,15 @@ BOOL FindNextPrinterChangeNotification(void *change, int *changes, void *notifyO
     *changes = h->flags;
     h->flags = 0;
     int entries = h->computer ? seen.n : 1 + MAX_JOBS * JOB_FIELDS;
-    size_t dataSize = h->computer ? seen.n * NAME_LEN : NAME_LEN + MAX_JOBS * (4 * NAME_LEN + sizeof(DEVMODEA) + sizeof(SYSTEMTIME) + 16);
+    size_t dataSize = h->computer ? seen.n * 2 * NAME_LEN : (1 + MAX_JOBS * 4) * 2 * NAME_LEN + MAX_JOBS * (sizeof(DEVMODEW) + sizeof(SYSTEMTIME) + 16);
     PRINTER_NOTIFY_INFO *info = calloc(1, sizeof *info + entries * sizeof info->aData[0] + dataSize);
     char *data = (char *)&info->aData[entries];
     info->Version = 2;
     if (h->computer) {
         for (int i = 0; i < seen.n; i++)
-            data = add_entry(info, data, PRINTER_NOTIFY_TYPE, PRINTER_NOTIFY_FIELD_PRINTER_NAME, 0, seen.printers[i].name, strlen(seen.printers[i].name) + 1);
+            data = add_string(info, data, PRINTER_NOTIFY_TYPE, PRINTER_NOTIFY_FIELD_PRINTER_NAME, 0, seen.printers[i].name);
     } else {
-        data = add_entry(info, data, PRINTER_NOTIFY_TYPE, PRINTER_NOTIFY_FIELD_PRINTER_NAME, 0, h->name, strlen(h->name) + 1);
+        data = add_string(info, data, PRINTER_NOTIFY_TYPE, PRINTER_NOTIFY_FIELD_PRINTER_NAME, 0, h->name);
         snprintf(path, sizeof path, "%s/%s", spool_dir(), h->name);
         DIR *dir = opendir(path);
         while (dir && (e = readdir(dir)) && info->Count + JOB_FIELDS <= (uint32_t)entries) {

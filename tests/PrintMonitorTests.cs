@@ -186,6 +186,8 @@ namespace Mimerex.Tests
             int renamed = _agent.WaitFor(line => line == "Information: printer rename from Lobby to Hall");
             Directory.Delete(Path.Combine(_agent.SpoolFolder, "Hall"));
             _agent.WaitFor(line => line == "Information: printer Hall removed", renamed);
+            // the computer's notification of the new printer named it in full
+            Assert.DoesNotContain(_agent.Lines, line => line.StartsWith("Error: "));
         }
     }
 }

@@ -361,8 +361,8 @@ namespace Mimerex.Monitoring.Agent
                         }
                         for (int i = 0; i < notifyData.Length; i++)
                         {
-                            // Notification strings are read as ANSI from pBuf.
-                            string s = Marshal.PtrToStringAnsi(notifyData[i].NotifyData.Data.pBuf);
+                            // Notification strings are read as Unicode from pBuf.
+                            string s = Marshal.PtrToStringUni(notifyData[i].NotifyData.Data.pBuf);
                             if (notifyData[i].Type == WinSpool.PrinterNotifyType.PRINTER_NOTIFY_TYPE)
                             {
                                 if (notifyData[i].Field == WinSpool.PrinterNotifyFields.PRINTER_NOTIFY_FIELD_PRINTER_NAME)
@@ -473,7 +473,7 @@ namespace Mimerex.Monitoring.Agent
                             {
                                 WinSpool.PRINTER_NOTIFY_INFO_DATA notifyData = (WinSpool.PRINTER_NOTIFY_INFO_DATA)Marshal.PtrToStructure(pData, typeof(WinSpool.PRINTER_NOTIFY_INFO_DATA));
                                 pData = new IntPtr(pData.ToInt64() + Marshal.SizeOf(typeof(WinSpool.PRINTER_NOTIFY_INFO_DATA)));
-                                string s = Marshal.PtrToStringAnsi(notifyData.NotifyData.Data.pBuf);
+                                string s = Marshal.PtrToStringUni(notifyData.NotifyData.Data.pBuf);
 
                                 if (notifyData.Type == WinSpool.PrinterNotifyType.PRINTER_NOTIFY_TYPE)
                                 {
@@ -507,7 +507,7 @@ namespace Mimerex.Monitoring.Agent
                                 }
                                 for (int i = 0; i < notifyData.Length; i++)
                                 {
-                                    string s = Marshal.PtrToStringAnsi(notifyData[i].NotifyData.Data.pBuf);
+                                    string s = Marshal.PtrToStringUni(notifyData[i].NotifyData.Data.pBuf);
                                     if (notifyData[i].Type == WinSpool.PrinterNotifyType.JOB_NOTIFY_TYPE)
                                     {
                                         PrintJobAdapter printJob = null;

@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace Mimerex.Monitoring.Agent.WinAPI
 {
     /// <summary>
-    /// The print spooler API of winspool.drv, with ANSI strings.
+    /// The print spooler API of winspool.drv, with ANSI strings; the spooler gives the strings and
+    /// the DEVMODE of its notification data in Unicode.
     /// </summary>
     static class WinSpool
     {
@@ -182,10 +183,10 @@ namespace Mimerex.Monitoring.Agent.WinAPI
         }
 
         /// <summary>
-        /// The leading part of DEVMODEA, up to the last member the print monitor reads, with the
+        /// The leading part of DEVMODEW, up to the last member the print monitor reads, with the
         /// printer variant of its union.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct DEVMODE
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
