@@ -50,8 +50,8 @@ namespace Mimerex.Monitoring.Agent {
 				// Only the text before the first backslash is looked up as the domain; the rest is
 				// kept as the account name.
 				DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, firstpart);
-				Domain domain = Domain.GetDomain(context);
-				secondpart = domain.Name;
+				using (Domain domain = Domain.GetDomain(context))
+					secondpart = domain.Name;
 			}
 			catch (Exception) {
 				
