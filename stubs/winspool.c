@@ -564,8 +564,10 @@ BOOL FindClosePrinterChangeNotification(void *change)
 {
     pthread_mutex_lock(&lock);
     handle *h = change ? find_handle(change) : NULL;
-    if (h)
-        h->change = NULL; /* the print monitor's SafeWaitHandle owns the event's handle now */
+    if (h) {
+        h->change = NULL;
+        mono_gchandle_free(h->event); /* the event closes its handle when it is collected */
+    }
     pthread_mutex_unlock(&lock);
     return h ? 1 : fail(ERROR_INVALID_HANDLE);
 }

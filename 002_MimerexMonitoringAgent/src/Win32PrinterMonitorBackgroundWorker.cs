@@ -111,15 +111,16 @@ namespace Mimerex.Monitoring.Agent
                 }
                 _computerWaitHandle = new ManualResetEvent(false);
                 // The spooler change handle becomes the event's wait handle, so the thread pool
-                // waits on spooler notifications. SafeWaitHandle owns the handle and closes it
-                // when it is released.
-                _computerWaitHandle.SafeWaitHandle = new SafeWaitHandle(_computerChangeHandle, true);
+                // waits on spooler notifications. The handle stays the spooler's and is closed with
+                // FindClosePrinterChangeNotification when the worker ends.
+                _computerWaitHandle.SafeWaitHandle = new SafeWaitHandle(_computerChangeHandle, false);
                 // The wait is registered with executeOnlyOnce set to true, so each callback must
                 // register it again when it ends; ComputerNotifyWaitCallback does that at its end.
                 _computerChangeNotificationHandle = ThreadPool.RegisterWaitForSingleObject(_computerWaitHandle, ComputerNotifyWaitCallback, _computerWaitHandle, -1, true);
                 
                 OnNewEntry("Monitoring computer for new printers", EventLogEntryType.Information);
                 // monitorovani vsech jiz existujicich printeru
+                lock (_printers)
                 foreach (WinSpool.PRINTER_INFO_2 printer in EnumPrinters())
                 {
                     MonitorPrinter(printer.pPrinterName, "startup");
@@ -195,11 +196,15 @@ namespace Mimerex.Monitoring.Agent
                 }
                 // Handles are closed with remove set to false, because removing entries while
                 // enumerating _printers.Values would throw. The dictionary is cleared afterwards.
+                lock (_printers)
                 foreach(MonitoredPrinter printer in _printers.Values)
                 {
                     RemoveMonitoredPrinter(printer, false);
                 }
                 _printers.Clear();
+                _computerChangeNotificationHandle.Unregister(null);
+                WinSpool.FindClosePrinterChangeNotification(_computerChangeHandle);
+                WinSpool.ClosePrinter(_computerHandle);
 
 
             }
@@ -283,11 +288,13 @@ namespace Mimerex.Monitoring.Agent
                 printer.PrinterChangeHandle = WinSpool.FindFirstPrinterChangeNotification(printer.PrinterHandle, 0x7777FFFF, 0, options);
                 if ((int)printer.PrinterChangeHandle == WinSpool.INVALID_HANDLE_VALUE)
                 {
-                    throw new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                    Win32Exception error = new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                    WinSpool.ClosePrinter(printer.PrinterHandle);
+                    throw error;
                 }
                 // registrace wait handle pro notifikace
                 printer.PrinterWaitHandle = new ManualResetEvent(false);
-                printer.PrinterWaitHandle.SafeWaitHandle = new SafeWaitHandle(printer.PrinterChangeHandle, true);
+                printer.PrinterWaitHandle.SafeWaitHandle = new SafeWaitHandle(printer.PrinterChangeHandle, false);
                 // vytvoreni callback handleru pro notifikace
                 printer.PrinterChangeNotificationHandle = ThreadPool.RegisterWaitForSingleObject(printer.PrinterWaitHandle, PrinterNotifyWaitCallback, printer, -1, true);
                 
@@ -445,6 +452,8 @@ namespace Mimerex.Monitoring.Agent
                             {
                                 OptionsRefresh = new WinSpool.PRINTER_NOTIFY_OPTIONS(true, false);
                                 gotNewOptions = true;
+                                WinSpool.FreePrinterNotifyInfo(pInfo);
+                                pInfo = IntPtr.Zero;
                             }
                         }
                     } 
@@ -844,6 +853,7 @@ namespace Mimerex.Monitoring.Agent
                     return printerInfo2;
                 }
                 lastWin32Error = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(pAddr);
             }
             throw new Win32Exception(lastWin32Error);
         }
