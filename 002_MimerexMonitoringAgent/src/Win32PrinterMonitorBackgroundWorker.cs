@@ -343,7 +343,7 @@ namespace Mimerex.Monitoring.Agent
                 }
                 // A null info block carries no data, so the callback only registers the wait
                 // again.
-                if ((int)pInfo != 0)
+                if (pInfo != IntPtr.Zero)
                 {
 
                     WinSpool.PRINTER_NOTIFY_INFO pni = (WinSpool.PRINTER_NOTIFY_INFO)Marshal.PtrToStructure(pInfo, typeof(WinSpool.PRINTER_NOTIFY_INFO));
@@ -445,7 +445,7 @@ namespace Mimerex.Monitoring.Agent
                         {
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
-                        if ((int)pInfo != 0)
+                        if (pInfo != IntPtr.Zero)
                         {
                             pni = (WinSpool.PRINTER_NOTIFY_INFO)Marshal.PtrToStructure(pInfo, typeof(WinSpool.PRINTER_NOTIFY_INFO));
                             if ((pni.Flags & WinSpool.PRINTER_NOTIFY_INFO_DISCARDED) == WinSpool.PRINTER_NOTIFY_INFO_DISCARDED)
@@ -459,7 +459,7 @@ namespace Mimerex.Monitoring.Agent
                     } 
                     while (gotNewOptions);
 
-                    if((int)pInfo!=0)
+                    if(pInfo!=IntPtr.Zero)
                     {
                         if ((pni.Flags & WinSpool.PRINTER_NOTIFY_INFO_DISCARDED) == WinSpool.PRINTER_NOTIFY_INFO_DISCARDED)
                         {
