@@ -145,12 +145,12 @@ namespace Mimerex.Monitoring.Agent
                                 // The job counts as finished when any of these status bits is set,
                                 // or when the printed page count has reached a non-zero total page
                                 // count.
-                                if (((int)pj.LastState & 128) == 128 ||
-                                    ((int)pj.LastState & 256) == 256 ||
-                                    ((int)pj.LastState & 4) == 4 ||
+                                if ((pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_PRINTED) == PrintJob.JOBSTATUS.JOB_STATUS_PRINTED ||
+                                    (pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_DELETED) == PrintJob.JOBSTATUS.JOB_STATUS_DELETED ||
+                                    (pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_DELETING) == PrintJob.JOBSTATUS.JOB_STATUS_DELETING ||
                                     (pj.TotalPages > 0) && (pj.TotalPages == pj.Pages))
                                 {
-                                    OnNewEntry(string.Format("reason: {0} {1} {2} {3}", (((int)pj.LastState & 128) == 128) , (((int)pj.LastState & 256) == 256) , (((int)pj.LastState & 4) == 4) , ((pj.TotalPages > 0) && (pj.TotalPages == pj.Pages)) ), EventLogEntryType.Information);
+                                    OnNewEntry(string.Format("reason: {0} {1} {2} {3}", ((pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_PRINTED) == PrintJob.JOBSTATUS.JOB_STATUS_PRINTED) , ((pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_DELETED) == PrintJob.JOBSTATUS.JOB_STATUS_DELETED) , ((pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_DELETING) == PrintJob.JOBSTATUS.JOB_STATUS_DELETING) , ((pj.TotalPages > 0) && (pj.TotalPages == pj.Pages)) ), EventLogEntryType.Information);
                                     LogJob(_jobs[jobId]);
                                     forDelete.Add(jobId);
                                 }
@@ -163,7 +163,7 @@ namespace Mimerex.Monitoring.Agent
                                 {
                                     OnNewEntry(string.Format("removed job {0} because it doesnt exist", jobId), EventLogEntryType.Information);
                                     // pokud jiz bylo zachyceno odeslani, tak ho odesilam i pokud nevim kdo ho zrusil
-                                    if (((int)pj.LastState & 16) == 16)
+                                    if ((pj.LastState & PrintJob.JOBSTATUS.JOB_STATUS_PRINTING) == PrintJob.JOBSTATUS.JOB_STATUS_PRINTING)
                                         LogJob(_jobs[jobId]);
                                     forDelete.Add(jobId);
                                 }
