@@ -7,8 +7,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
-using DateTime = System.DateTime;
-using TimeSpan = System.TimeSpan;
 
 using Mimerex.Global;
 
@@ -554,16 +552,15 @@ namespace Mimerex.Monitoring.Agent
                                                 break;
                                             case WinSpool.JobNotify.JOB_NOTIFY_FIELD_DEVMODE:
                                                 WinSpool.DEVMODE devmode = (WinSpool.DEVMODE)Marshal.PtrToStructure(notifyData[i].NotifyData.Data.pBuf, typeof(WinSpool.DEVMODE));
-                                                devmode.ToString();
                                                 printJob.DeviceName = devmode.dmDeviceName;
 
                                                 if (FieldPresent(devmode.dmFields, WinSpool.DEVMODEFields.DM_COPIES))
                                                 {
                                                     // Copies only ever grow, so a later DEVMODE with
                                                     // fewer copies does not lower the count.
-                                                    if (printJob.NCopies < (int)devmode.dmCopies)
+                                                    if (printJob.NCopies < devmode.dmCopies)
                                                     {
-                                                        printJob.NCopies = (int)devmode.dmCopies;
+                                                        printJob.NCopies = devmode.dmCopies;
                                                     }
                                                 }
                                                 if (FieldPresent(devmode.dmFields, WinSpool.DEVMODEFields.DM_COLOR))
@@ -735,16 +732,10 @@ namespace Mimerex.Monitoring.Agent
             // Without a machine name the origin cannot be checked, so the job is not logged.
             if (String.IsNullOrEmpty(pj.MachineName))
             {
-                OnNewEntry(String.Format("strange {0}", ((object)pj).ToString()), EventLogEntryType.Information);
+                OnNewEntry(String.Format("strange {0}", pj.ToString()), EventLogEntryType.Information);
                 return false;
             }
             bool isStrange = false;
-            string machineName = pj.MachineName;
-            if (machineName.StartsWith("\\\\"))
-            {
-                machineName = machineName.Substring(2);
-            }
-
             if (!JobForUser(pj))
             {
                 isStrange = true;
